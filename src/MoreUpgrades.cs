@@ -29,6 +29,7 @@ namespace MoreUpgrades
         private static ConfigEntry<int> anyTableLevelLock;
         private static ConfigEntry<float> requiredResPerLevelReduce;
         private static ConfigEntry<float> statsIncrease;
+        private static readonly StatsUpdator statsUpdator = new StatsUpdator();
 
         private void Awake()
         {
@@ -75,16 +76,9 @@ namespace MoreUpgrades
             {
                 if (!ShouldIncrease(__instance.m_itemData)) return;
 
-                ItemDrop.ItemData.SharedData item = __instance.m_itemData.m_shared;
-                float multiplier = statsIncrease.Value;
-
-                // Each per-level stat becomes at least 1 after scaling, so an item with no armour
-                // gain still gains 1 per level. With multiplier 1.5, armour 2 per level becomes 3.
-                item.m_armorPerLevel = Mathf.Max(item.m_armorPerLevel * multiplier, 1f);
-                item.m_blockPowerPerLevel = Mathf.Max(item.m_blockPowerPerLevel * multiplier, 1f);
-                item.m_deflectionForcePerLevel = Mathf.Max(item.m_deflectionForcePerLevel * multiplier, 1f);
-                item.m_durabilityPerLevel = Mathf.Max(item.m_durabilityPerLevel * multiplier, 1f);
-                item.m_damagesPerLevel.Modify(multiplier);
+                // Items of one kind share their data, so the updator scales each shared data once:
+                // with multiplier 1.5, armour 2 per level becomes 3 however many items spawn.
+                statsUpdator.UpdateStats(__instance.m_itemData, statsIncrease.Value);
             }
 
             private static bool ShouldIncrease(ItemDrop.ItemData d)

@@ -25,8 +25,8 @@ namespace MoreUpgrades
 
         private void ApplyPatch(ItemDrop.ItemData.SharedData item, float multiplier)
         {
-            // This uses the same floor of 1 per level as the ItemDrop patch. With multiplier 1,
-            // only values below 1 change.
+            // Each per-level stat becomes at least 1 after scaling, so an item with no armour gain
+            // still gains 1 per level. With multiplier 1, only values below 1 change.
             item.m_armorPerLevel = Mathf.Max(item.m_armorPerLevel * multiplier, 1f);
             item.m_blockPowerPerLevel = Mathf.Max(item.m_blockPowerPerLevel * multiplier, 1f);
             item.m_deflectionForcePerLevel = Mathf.Max(item.m_deflectionForcePerLevel * multiplier, 1f);

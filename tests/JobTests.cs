@@ -21,5 +21,19 @@ namespace MoreUpgrades.Tests
                 "Any table level lock = 1", "Resource per level reduce = 2", "Stats per level increase = 1.5" })
                 Assert.Contains(key, written);
         }
+
+        [Fact]
+        public void StatsOfSharedDataAreScaledOnce()
+        {
+            ItemDrop first = Plugin.Item("ArmorTest", ItemType.Chest, 4);
+            ItemDrop second = Plugin.Item("ArmorTest", ItemType.Chest, 4);
+            second.m_itemData.m_shared = first.m_itemData.m_shared;
+            first.m_itemData.m_shared.m_armorPerLevel = 2f;
+
+            first.Awake();
+            Assert.Equal(3f, first.m_itemData.m_shared.m_armorPerLevel);
+            second.Awake();
+            Assert.Equal(3f, second.m_itemData.m_shared.m_armorPerLevel);
+        }
     }
 }
