@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
@@ -43,6 +44,17 @@ namespace MoreUpgrades.Tests
         public static Piece.Requirement Needs(ItemDrop material, int amount, int amountPerLevel)
         {
             return new Piece.Requirement { m_resItem = material, m_amount = amount, m_amountPerLevel = amountPerLevel };
+        }
+
+        /// <summary>What the plug-in logs to the console while the action runs.</summary>
+        public static string Log(Action action)
+        {
+            TextWriter console = Console.Out;
+            var log = new StringWriter();
+            Console.SetOut(log);
+            try { action(); }
+            finally { Console.SetOut(console); }
+            return log.ToString();
         }
 
         /// <summary>Starts an item database of these items and recipes, as the game does.</summary>
