@@ -110,7 +110,7 @@ namespace MoreUpgrades
                     || patchedRecipes.Contains(recipe))
                     return;
 
-                float reduceMult = requiredResPerLevelReduce.Value;
+                float reduceDivisor = requiredResPerLevelReduce.Value;
 
                 foreach (var requirement in recipe.m_resources)
                 {
@@ -120,8 +120,7 @@ namespace MoreUpgrades
                     // The cost is floored and kept at 1 or more. With 5 per level and reduce 2, 5
                     // / 2 = 2.5 gives 2; with 1 per level and reduce 2, 0.5 is raised to 1. Reduce
                     // 1 leaves costs unchanged.
-                    float mult = Mathf.Max((requirement.m_amountPerLevel / reduceMult), 1f);
-                    requirement.m_amountPerLevel = Mathf.FloorToInt(mult);
+                    requirement.m_amountPerLevel = Mathf.FloorToInt(Mathf.Max(requirement.m_amountPerLevel / reduceDivisor, 1f));
                 }
 
                 // Wrapped in try-catch so a failure for one recipe
