@@ -176,7 +176,7 @@ namespace MoreUpgrades
         /// Upgrade levels at which a higher tier's material is added to a tiered item's recipe, together with
         /// how many tiers above the item's own tier that material sits.
         /// </summary>
-        private static readonly (int level, int materialTier)[] Thresholds =
+        private static readonly (int level, int tierOffset)[] Thresholds =
         {
             (5, 1),                 // material one tier higher, from level 5
             (8, 2)                  // material two tiers higher, from level 8
@@ -340,9 +340,9 @@ namespace MoreUpgrades
 
             // Copy the original resources before appending anything.
             var newResources = new List<Piece.Requirement>(recipe.m_resources);
-            foreach ((int level, int materialTier) in Thresholds)
+            foreach ((int level, int tierOffset) in Thresholds)
             {
-                int effectiveTier = base_.Tier + materialTier;
+                int effectiveTier = base_.Tier + tierOffset;
                 // Thresholds are in ascending tier offset, so once one runs past the last tier
                 // every later one would too; break instead of continue. Example: a tier 6 item
                 // gets tier 7 at level 5 and stops before tier 8.
